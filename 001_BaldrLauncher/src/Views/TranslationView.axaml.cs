@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace BaldrLauncher.Views;
+
+public partial class TranslationView : UserControl
+{
+    public TranslationView()
+    {
+        DataContext = null!; 
+        // Set before InitializeComponent so the XAML bindings resolve against App.ViewModel.
+        DataContext = App.ViewModel;
+        InitializeComponent();
+    }
+}
