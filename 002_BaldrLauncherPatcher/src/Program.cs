@@ -14,7 +14,7 @@ namespace BaldrLauncherPatcher
     internal class Program
     {
         private static readonly string _updaterPath = Environment.CurrentDirectory;
-        private static readonly string _url = "https://patch-server.example/api/baldrlauncher/patch";
+        private static readonly string _url = (Environment.GetEnvironmentVariable("BALDR_PATCH_SERVER") ?? "https://patch-server.example") + "/api/baldrlauncher/patch";
         private static List<string> _targetFiles = new List<string>();
         private static List<string> _filePathsToUpdate = new List<string>();
 
