@@ -5,20 +5,12 @@ using BaldrLauncher.ViewModels;
 
 namespace BaldrLauncher.Views;
 
-public class FooterView : UserControl
+public partial class FooterView : UserControl
 {
     public FooterView()
     {
         // The markup's reflection bindings look up their commands on this view model.
         DataContext = new FooterViewModel();
         this.InitializeComponent();
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }
