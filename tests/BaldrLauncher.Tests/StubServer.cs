@@ -15,10 +15,8 @@ public sealed class StubServer : IDisposable
 
     public StubServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        Url = FreeUrl();
+        Environment.SetEnvironmentVariable("BALDR_PATCH_SERVER", Url);
         _process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "PatchServer.exe"), ["--root", Root, "--urls", Url])
         {
             RedirectStandardOutput = true,
@@ -29,6 +27,26 @@ public sealed class StubServer : IDisposable
             try { client.GetAsync(Url).Wait(); return; }
             catch (AggregateException) { Thread.Sleep(100); }
         }
+    }
+
+    /// <summary>A loopback address where nothing listens.</summary>
+    public static string FreeUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return "http://127.0.0.1:" + port;
+    }
+
+    /// <summary>A launcher folder inside a game folder, made the working directory as the patcher does.</summary>
+    public static string EnterLauncherFolder(bool withGame)
+    {
+        string game = TempFolder();
+        if (withGame)
+            File.WriteAllText(Path.Combine(game, "Game.exe"), "game");
+        Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(game, "launcher")).FullName;
+        return Environment.CurrentDirectory;
     }
 
     /// <summary>Writes a file of a product's folder on the server.</summary>
@@ -50,7 +68,6 @@ public sealed class StubServer : IDisposable
             WorkingDirectory = workingDirectory,
             RedirectStandardOutput = true,
         };
-        info.Environment["BALDR_PATCH_SERVER"] = Url;
         using var process = Process.Start(info)!;
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
