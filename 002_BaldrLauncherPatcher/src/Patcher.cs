@@ -6,13 +6,12 @@ namespace BaldrPatcher
 {
     /// <summary>
     /// Block-based patching. The signature is the block size and the MD5 of each block of the old
-    /// file; the delta is a list of records: a copy of block i of the old file, or new bytes.
+    /// file; the delta is a list of records: a copy of block i of the old file (CopyRecord), or new bytes (any other record byte).
     /// </summary>
     public static class Patcher
     {
         public const int BlockSize = 1024;
         public const byte CopyRecord = 0;
-        public const byte DataRecord = 1;
 
         public static void BuildSignatureFile(string oldFilePath, string signatureFilePath)
         {

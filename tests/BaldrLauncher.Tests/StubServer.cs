@@ -17,10 +17,7 @@ public sealed class StubServer : IDisposable
     {
         Url = FreeUrl();
         Environment.SetEnvironmentVariable("BALDR_PATCH_SERVER", Url);
-        _process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "PatchServer.exe"), ["--root", Root, "--urls", Url])
-        {
-            RedirectStandardOutput = true,
-        })!;
+        _process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "PatchServer.exe"), ["--root", Root, "--urls", Url, "--Logging:LogLevel:Default=Warning"]))!;
         using var client = new HttpClient();
         for (int i = 0; i < 100; i++)
         {
