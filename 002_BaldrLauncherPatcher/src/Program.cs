@@ -82,7 +82,10 @@ namespace BaldrLauncherPatcher
                         }
 
                         if (!File.Exists(item))
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(item));
                             File.WriteAllText(item, "empty" + Guid.NewGuid().ToString());
+                        }
 
                         string localHash = Utils.GetMD5Checksum(item);
                         if (lastHash != localHash)
@@ -132,10 +135,9 @@ namespace BaldrLauncherPatcher
                     tasks.Add(Task.Run(async () =>
                     {
                         string order = tmpPath;
-                        string nameWithoutExtension = Path.GetFileNameWithoutExtension(item);
                         string fileName = Path.GetFileName(item);
-                        string signPath = Path.Combine(order, nameWithoutExtension + ".sign");
-                        string deltaPath = Path.Combine(order, nameWithoutExtension + ".delta");
+                        string signPath = Path.Combine(order, fileName + ".sign");
+                        string deltaPath = Path.Combine(order, fileName + ".delta");
                         string resultPath = Path.Combine(order, fileName);
                         string url = _url + "/upload-signature-get-delta?targetFileName=" + fileName;
 
@@ -147,7 +149,7 @@ namespace BaldrLauncherPatcher
                         {
                             {"file", new FormFile(){Name=Path.GetFileName(signPath), FilePath = signPath} }
                         };
-                        Stream stream = await RequestHelper.PostMultipartDownloadFile(url, formFiles, null);
+                        using Stream stream = await RequestHelper.PostMultipartDownloadFile(url, formFiles, null);
                         using (var fileStream = File.Create(deltaPath))
                         {
                             await stream.CopyToAsync(fileStream);

@@ -30,15 +30,20 @@ public class PatcherTests : IDisposable
         _server.Put("baldrlauncher", "big.txt", big);
         _server.Put("baldrlauncher", "lacked.txt", Text(1500));
         _server.Put("baldrlauncher", "shorter.txt", "short");
+        _server.Put("baldrlauncher", "pair.dll", Text(3000));
+        _server.Put("baldrlauncher", "pair.json", Text(2000));
+        _server.Put("baldrlauncher", "sub/new.txt", Text(1500));
         File.WriteAllText(Path.Combine(_folder, "big.txt"), big[..2100] + "changed" + big[2107..] + "tail");
         File.WriteAllText(Path.Combine(_folder, "shorter.txt"), Text(3000));
+        File.WriteAllText(Path.Combine(_folder, "pair.dll"), Text(3000));
+        File.WriteAllText(Path.Combine(_folder, "pair.json"), Text(2500));
         string launcher = Path.Combine(_folder, "BaldrLauncher.Desktop.exe");
         File.WriteAllText(launcher, "#!/bin/sh\necho started > started.txt\n");
         File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         string output = _server.Run("BaldrLauncherPatcher.exe", _folder, "--patch");
 
-        foreach (var name in new[] { "big.txt", "lacked.txt", "shorter.txt" })
+        foreach (var name in new[] { "big.txt", "lacked.txt", "shorter.txt", "pair.dll", "pair.json", "sub/new.txt" })
             Assert.Equal(File.ReadAllText(Path.Combine(_server.Root, "baldrlauncher", name)), File.ReadAllText(Path.Combine(_folder, name)));
         Assert.Empty(Directory.GetFiles(Path.Combine(_folder, "tmp")));
         Assert.Contains("Starting BaldrLauncher", output);
