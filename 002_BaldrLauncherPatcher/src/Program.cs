@@ -134,11 +134,10 @@ namespace BaldrLauncherPatcher
                 {
                     tasks.Add(Task.Run(async () =>
                     {
-                        string order = tmpPath;
                         string fileName = Path.GetFileName(item);
-                        string signPath = Path.Combine(order, fileName + ".sign");
-                        string deltaPath = Path.Combine(order, fileName + ".delta");
-                        string resultPath = Path.Combine(order, fileName);
+                        string signPath = Path.Combine(tmpPath, fileName + ".sign");
+                        string deltaPath = Path.Combine(tmpPath, fileName + ".delta");
+                        string resultPath = Path.Combine(tmpPath, fileName);
                         string url = _url + "/upload-signature-get-delta?targetFileName=" + fileName;
 
                         Console.WriteLine("Building signature for " + fileName);
