@@ -15,7 +15,6 @@ public partial class MainWindow : Window
 {
     public MainWindow()
     {
-        DataContext = null;
         // Set before InitializeComponent so the XAML bindings resolve against App.ViewModel from
         // the start.
         DataContext = App.ViewModel;

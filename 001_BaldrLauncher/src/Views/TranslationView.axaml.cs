@@ -6,7 +6,6 @@ public partial class TranslationView : UserControl
 {
     public TranslationView()
     {
-        DataContext = null!; 
         // Set before InitializeComponent so the XAML bindings resolve against App.ViewModel.
         DataContext = App.ViewModel;
         InitializeComponent();
